@@ -1135,11 +1135,12 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         credential = new AzureSasCredential(sasToken);
                     }
 
+                    ServiceCommands serviceCommandAtStart;
                     do
                     {
                         // This is compared with the command after the pass to decide whether one
                         // more pass is needed.
-                        var serviceCommandAtStart = _cdfCaptureService.ServiceCommand;
+                        serviceCommandAtStart = _cdfCaptureService.ServiceCommand;
 
                         foreach (var file in Directory.EnumerateFiles(
                                      filePathName,

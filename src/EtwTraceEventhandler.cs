@@ -748,6 +748,11 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                 }
                                 else
                                 {
+                                    if (_sortingHeapEnabled == false)
+                                    {
+                                        cdfTraceRecordCopy.TraceNumber = _traceNumber++;
+                                    }
+
                                     _csvProvider.OnHandleRecord(cdfTraceRecordCopy);
                                 }
 

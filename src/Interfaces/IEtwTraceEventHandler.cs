@@ -1,0 +1,9 @@
+using Microsoft.Diagnostics.Tracing;
+
+namespace Obrotro.Xaxd.CdfCapture.Service.Interfaces
+{
+    public interface IEtwTraceEventHandler
+    {
+        void OnHandleTraceEvent(TraceEvent traceEvent);
+    }
+}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -131,15 +132,7 @@ namespace CdfCaptureService.Tests
         {
             using var registry = new RegistryScope();
             using var splunk = new HttpCapture();
-            registry.Set("XaXdCloudProxy", "ControlPlaneId", "cp1abc");
-            registry.Set("XaXdCloudProxy", "TenantId", "tenant1");
-            var eventConfig = "{\"Index\":\"idx\",\"Token\":\"hec-token\",\"Host\":\"" + splunk.Url + "\",\"GrafanaLokiTenantId\":\"loki-tenant\",\"GrafanaLokiToken\":\"loki-token\",\"GrafanaLokiHost\":\"" + splunk.Url + "\",\"GrafanaLokiGeo\":\"eu\",\"GrafanaLokiForwardingConnector\":true}";
-            registry.Set("XaXdCloudProxy", "SplunkConfig", new DpapiDataProtector("CdfCaptureService", "cp1abc", "tenant1").Protect(Encoding.UTF8.GetBytes(eventConfig)), Microsoft.Win32.RegistryValueKind.Binary);
-            var settings = Settings(splunk, "Connector");
-            settings["SplunkSender.Default.Token"] = string.Empty;
-            using var host = new ServiceHost(settings, Json).Start();
-            Assert.True(Module.WaitForCaptureToStart());
-
+            using var host = StartConnector(registry, splunk, ",\"GrafanaLokiTenantId\":\"loki-tenant\",\"GrafanaLokiToken\":\"loki-token\",\"GrafanaLokiHost\":\"" + splunk.Url + "\",\"GrafanaLokiGeo\":\"eu\",\"GrafanaLokiForwardingConnector\":true");
             Module.TraceError("to loki");
             Thread.Sleep(500);
             host.Command("flush");
@@ -152,6 +145,49 @@ namespace CdfCaptureService.Tests
             Assert.Contains("\"geo\":\"eu\"", push.Body);
             Assert.Contains("\"component\":\"CdfCapture:Connector\"", push.Body);
             Assert.Contains("to loki", splunk.Bodies("/services/collector"));
+        }
+
+        [Fact]
+        public void ConnectorAppendsToTheAgentLogFileWhenItsFolderExists()
+        {
+            // Under Mono the service's Directory.Exists takes the Windows path's backslashes
+            // literally, while its file writes turn them into folders.
+            var common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            var checkedFolder = Path.Combine(common, @"Obrotro\WorkspaceCloud\Logs\Plugins\CdfCaptureService");
+            var logFolder = Path.Combine(common, "Obrotro", "WorkspaceCloud", "Logs", "Plugins", "CdfCaptureService");
+            Directory.CreateDirectory(checkedFolder);
+            Directory.CreateDirectory(logFolder);
+            try
+            {
+                using var registry = new RegistryScope();
+                using var splunk = new HttpCapture();
+                using var host = StartConnector(registry, splunk, string.Empty);
+                Module.TraceError("to the agent log");
+                Thread.Sleep(500);
+                host.Command("flush");
+
+                Assert.Contains("to the agent log", File.ReadAllText(Path.Combine(logFolder, "CdfCaptureService.log")));
+                Assert.Empty(splunk.Requests("/services/collector"));
+                host.Exit();
+            }
+            finally
+            {
+                Directory.Delete(checkedFolder);
+                Directory.Delete(Path.Combine(common, "Obrotro"), true);
+            }
+        }
+
+        private static ServiceHost StartConnector(RegistryScope registry, HttpCapture splunk, string lokiConfig)
+        {
+            registry.Set("XaXdCloudProxy", "ControlPlaneId", "cp1abc");
+            registry.Set("XaXdCloudProxy", "TenantId", "tenant1");
+            var eventConfig = "{\"Index\":\"idx\",\"Token\":\"hec-token\",\"Host\":\"" + splunk.Url + "\"" + lokiConfig + "}";
+            registry.Set("XaXdCloudProxy", "SplunkConfig", new DpapiDataProtector("CdfCaptureService", "cp1abc", "tenant1").Protect(Encoding.UTF8.GetBytes(eventConfig)), Microsoft.Win32.RegistryValueKind.Binary);
+            var settings = Settings(splunk, "Connector");
+            settings["SplunkSender.Default.Token"] = string.Empty;
+            var host = new ServiceHost(settings, Json).Start();
+            Assert.True(Module.WaitForCaptureToStart());
+            return host;
         }
 
         [Fact]

@@ -33,6 +33,7 @@ namespace CdfCaptureService.Tests
 
         public ServiceHost(IDictionary<string, string> settings = null, string traceProvidersJson = null)
         {
+            File.Delete(SessionFile);
             WorkFolder = Path.Combine(Path.GetTempPath(), "CdfCaptureServiceTest-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(InstallFolder);
             Directory.CreateDirectory(LogFolder);
@@ -58,6 +59,9 @@ namespace CdfCaptureService.Tests
                 File.WriteAllText(Path.Combine(InstallFolder, "TraceProviders.json"), traceProvidersJson);
             }
         }
+
+        // The service's ETW session, machine-wide: one left by a killed service is removed.
+        private static string SessionFile => Path.Combine(Microsoft.Diagnostics.Tracing.EtwBus.Folder, "CdfCaptureService.session");
 
         public string WorkFolder { get; }
         public string InstallFolder => Path.Combine(WorkFolder, "C:", "Program Files", "Obrotro", "CdfCaptureService");
@@ -228,7 +232,7 @@ namespace CdfCaptureService.Tests
                 // session running.
                 _process.Kill();
                 _process.WaitForExit();
-                File.Delete(Path.Combine(Microsoft.Diagnostics.Tracing.EtwBus.Folder, "CdfCaptureService.session"));
+                File.Delete(SessionFile);
             }
             try
             {

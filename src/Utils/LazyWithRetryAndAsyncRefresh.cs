@@ -24,12 +24,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
 
         public LazyWithRetryAndAsyncRefresh(Func<T> factory, TimeSpan refreshInterval, Func<Exception, T, int, T> onError)
         {
-            _factory = factory ?? throw new ArgumentNullException(nameof(factory));
-            _onError = onError ?? throw new ArgumentNullException(nameof(onError));
-            if (refreshInterval < TimeSpan.Zero && refreshInterval != Timeout.InfiniteTimeSpan)
-            {
-                throw new ArgumentOutOfRangeException(nameof(refreshInterval));
-            }
+            _factory = factory;
+            _onError = onError;
             _refreshInterval = refreshInterval;
             // Created stopped; each refresh arms it once for the next one.
             _timer = new Timer(_ => RunRefresh(), null, Timeout.Infinite, Timeout.Infinite);
@@ -98,17 +94,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
                         lastValue = _value;
                         failureCount = ++_failureCount;
                     }
-                    try
+                    var value = _onError(e, lastValue, failureCount);
+                    lock (_lock)
                     {
-                        var value = _onError(e, lastValue, failureCount);
-                        lock (_lock)
-                        {
-                            _value = value;
-                        }
-                    }
-                    catch
-                    {
-                        // A failing error handler leaves the last value cached.
+                        _value = value;
                     }
                     next = DefaultRetryInterval;
                 }

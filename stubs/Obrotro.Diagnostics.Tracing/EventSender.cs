@@ -8,8 +8,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web.Script.Serialization;
 
 namespace Obrotro.Diagnostics.Tracing
 {
@@ -22,11 +22,6 @@ namespace Obrotro.Diagnostics.Tracing
 
         private static readonly string[] CdfFieldNames = { "Message", "Class", "Level", "ModuleName", "ProcessId", "ThreadId", "Version" };
         private static readonly string[] EventTraceFieldNames = { "Message", "ProviderName" };
-
-        // One JSON token after optional whitespace: a string, a number, a literal or a punctuator.
-        private static readonly Regex JsonToken = new Regex(
-            @"\G[ \t\r\n]*(""(?:[^""\\\u0000-\u001f]|\\[""\\/bfnrt]|\\u[0-9a-fA-F]{4})*""|-?(?:0|[1-9][0-9]*)(?:\.[0-9]+)?(?:[eE][+-]?[0-9]+)?|true|false|null|[{}\[\]:,])",
-            RegexOptions.Compiled);
 
         private readonly object _queueLock = new object();
         private readonly object _sendLock = new object();
@@ -103,10 +98,6 @@ namespace Obrotro.Diagnostics.Tracing
 
         public void Send(ICdfTraceRecord record)
         {
-            if (record == null)
-            {
-                throw new ArgumentNullException(nameof(record));
-            }
             var fields = new StringBuilder()
                 .Append("\"Class\":").Append(Quote(record.Class.ToString()))
                 .Append(",\"Level\":").Append(record.Level.ToString(CultureInfo.InvariantCulture))
@@ -123,10 +114,6 @@ namespace Obrotro.Diagnostics.Tracing
 
         public void Send(EventTrace eventTrace)
         {
-            if (eventTrace == null)
-            {
-                throw new ArgumentNullException(nameof(eventTrace));
-            }
             var metadata = CdfTraceRecord.ParseMetadata(eventTrace.Metadata?.ToString());
             Enqueue(eventTrace.Timestamp, eventTrace.ProviderName, eventTrace.SourceType, eventTrace.Message,
                 "\"ProviderName\":" + Quote(eventTrace.ProviderName), EventTraceFieldNames, metadata);
@@ -326,9 +313,7 @@ namespace Obrotro.Diagnostics.Tracing
                     continue;
                 }
                 var embed = EmbedJsonAlways || item.Key.EndsWith("Json", StringComparison.OrdinalIgnoreCase);
-                var value = embed && IsJsonContainer(item.Value)
-                    ? item.Value.Trim().Replace('\r', ' ').Replace('\n', ' ')
-                    : Quote(item.Value);
+                var value = (embed ? AsJsonContainer(item.Value) : null) ?? Quote(item.Value);
                 (atTop ? top : wrapped).Append(',').Append(Quote(item.Key)).Append(':').Append(value);
             }
             if (wrapped.Length > 0)
@@ -338,57 +323,22 @@ namespace Obrotro.Diagnostics.Tracing
             return top.ToString();
         }
 
-        // Whether the text is a JSON object or array.
-        private static bool IsJsonContainer(string text)
+        // The text re-serialized when it is a JSON object or array, else null.
+        private static string AsJsonContainer(string text)
         {
-            text = text?.Trim();
-            if (string.IsNullOrEmpty(text) || (text[0] != '{' && text[0] != '['))
+            try
             {
-                return false;
+                var value = new JavaScriptSerializer().DeserializeObject(text);
+                return value is IDictionary<string, object> || value is object[] ? new JavaScriptSerializer().Serialize(value) : null;
             }
-            var open = new Stack<char>();
-            var expect = "value";
-            var position = 0;
-            for (var match = JsonToken.Match(text); match.Success; match = JsonToken.Match(text, position))
+            catch (ArgumentException)
             {
-                position = match.Index + match.Length;
-                var token = match.Groups[1].Value;
-                var isScalar = token[0] == '"' || token[0] == '-' || char.IsDigit(token[0]) || char.IsLetter(token[0]);
-                var closes = open.Count > 0 && token[0] == (open.Peek() == '{' ? '}' : ']');
-                switch (expect)
-                {
-                    case "key":
-                    case "keyOrEnd":
-                        expect = token[0] == '"' ? "colon" : expect == "keyOrEnd" && closes ? "close" : null;
-                        break;
-                    case "colon":
-                        expect = token == ":" ? "value" : null;
-                        break;
-                    case "value":
-                    case "valueOrEnd":
-                        expect = token == "{" ? "keyOrEnd" : token == "[" ? "valueOrEnd" : isScalar ? "next" : expect == "valueOrEnd" && closes ? "close" : null;
-                        if (token == "{" || token == "[")
-                        {
-                            open.Push(token[0]);
-                        }
-                        break;
-                    case "next":
-                        expect = token == "," && open.Count > 0 ? (open.Peek() == '{' ? "key" : "value") : closes ? "close" : null;
-                        break;
-                    default:
-                        return false;
-                }
-                if (expect == null)
-                {
-                    return false;
-                }
-                if (expect == "close")
-                {
-                    open.Pop();
-                    expect = open.Count > 0 ? "next" : "end";
-                }
+                return null;
             }
-            return expect == "end" && position == text.Length;
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
         }
 
         // The text cut to at most length characters, without splitting a surrogate pair.

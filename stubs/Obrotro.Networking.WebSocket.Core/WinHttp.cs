@@ -26,10 +26,6 @@ namespace Obrotro.Networking.WebSocket.Core
         /// </summary>
         public static string Format(string json, int indent)
         {
-            if (json == null)
-            {
-                throw new ArgumentNullException(nameof(json));
-            }
             var builder = new StringBuilder(json.Length * 2);
             var level = 0;
             var inString = false;

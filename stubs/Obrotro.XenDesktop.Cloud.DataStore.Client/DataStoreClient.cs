@@ -50,10 +50,6 @@ namespace Obrotro.XenDesktop.Cloud.DataStore.Client
         /// </summary>
         public hkmv GetKeyValue(string path, int depth, int limit)
         {
-            if (path == null)
-            {
-                throw new ArgumentNullException(nameof(path));
-            }
             var keys = ReadStore().TryGetValue("keys", out var value) ? value as IDictionary<string, object> : null;
             if (keys == null)
             {

@@ -38,8 +38,8 @@ namespace CdfCaptureService.Tests
             Assert.True(module.WaitForCaptureToStart());
 
             WriteMegabyte(module);
-            ServiceHost.WaitUntil(() => host.LogFiles("CdfCapture.????-??-??.??.??.??*.zip").Length > 0, "the first .etl file to be zipped");
-            Assert.Empty(host.LogFiles("CdfCapture-1.etl"));
+            ServiceHost.WaitUntil(() => host.LogFiles("CdfCapture-1.etl").Length == 0, "the first .etl file to be zipped and deleted");
+            Assert.NotEmpty(host.LogFiles("CdfCapture.????-??-??.??.??.??*.zip"));
             var zipped = host.LogFiles("CdfCapture.????-??-??.??.??.??*.zip").Length;
             host.Command("flush");
 

@@ -90,8 +90,12 @@ namespace Obrotro.Diagnostics.Tracing
             var keywords = (ulong)(uint)cdfClass;
             if (!EtwBus.IsEnabled(_moduleGuid, level, keywords))
             {
-                // No session takes it: it goes straight to the CSV trace provider, once made.
-                Csv.MadeTraceProvider?.OnHandleRecord(new CdfTraceRecord(0, DateTime.Now, 0, Process.GetCurrentProcess().Id, Thread.CurrentThread.ManagedThreadId, 0, CdfModuleName, cdfClass, 0, Format(format, args), null, null, 0, tc?.ToString()) { Level = (int)level });
+                // While no session has enabled the module, traces go straight to the CSV trace
+                // provider, once made.
+                if (!EtwBus.IsEnabled(_moduleGuid, TraceEventLevel.Always, 0))
+                {
+                    Csv.MadeTraceProvider?.OnHandleRecord(new CdfTraceRecord(0, DateTime.Now, 0, Process.GetCurrentProcess().Id, Thread.CurrentThread.ManagedThreadId, 0, CdfModuleName, cdfClass, 0, Format(format, args), null, null, 0, tc?.ToString()) { Level = (int)level });
+                }
                 return;
             }
             var message = Format(format, args);
@@ -147,8 +151,8 @@ namespace Obrotro.Diagnostics.Tracing
     }
 
     /// <summary>
-    /// Where a module's CSV trace provider is kept; settable to null. Traces that no session
-    /// takes are written to it directly.
+    /// Where a module's CSV trace provider is kept; settable to null. Traces of the module are
+    /// written to it directly while no session has enabled the module.
     /// </summary>
     public sealed class CsvTraceOutput
     {

@@ -37,7 +37,7 @@ namespace CdfCaptureService.Tests
 
             var flush = host.LogFiles("CdfCapture.*.!---FLUSH---!.csv").Single();
             var rows = ServiceHost.ReadRows(flush);
-            AssertNumberedInOrder(rows);
+            ServiceHost.AssertNumberedInOrder(rows);
             Assert.Contains(rows, r => r[2] == "CdfCaptureService" && r[13].StartsWith("EtwCapture.CaptureThread", StringComparison.Ordinal));
             var hello = rows.Single(r => r[2] == "CaptureModule" && r[13] == "hello 1");
             Assert.Equal("Info", hello[3]);
@@ -93,7 +93,7 @@ namespace CdfCaptureService.Tests
             host.Command("rotate");
 
             var rows = ServiceHost.ReadRows(host.LogFiles("*.!---ROTATE---!.csv").Single());
-            AssertNumberedInOrder(rows);
+            ServiceHost.AssertNumberedInOrder(rows);
             var docker = rows.Where(r => r[2] == "ContainerModule").ToList();
             Assert.Equal(new[] { "container record 1", "container record 2", "container record 3" }, docker.Select(r => r[13]));
             Assert.Equal("TraceNumber=10", docker[0][14]);
@@ -142,17 +142,6 @@ namespace CdfCaptureService.Tests
             Assert.Equal(new[] { "error passes", "warning passes" }, rows.Where(r => r[2] == "FilteredModule").Select(r => r[13]));
             Assert.DoesNotContain(rows, r => r[2] == "NotCapturedModule");
             host.Exit();
-        }
-
-        /// <summary>
-        /// Captured rows are numbered 1, 2, 3 in file order; rows written before the capture
-        /// started carry 0.
-        /// </summary>
-        private static void AssertNumberedInOrder(List<string[]> rows)
-        {
-            var numbers = rows.Select(r => r[0]).SkipWhile(n => n == "0").ToList();
-            Assert.NotEmpty(numbers);
-            Assert.Equal(Enumerable.Range(1, numbers.Count).Select(n => n.ToString(CultureInfo.InvariantCulture)), numbers);
         }
 
         private static void WriteDockerEvent(DateTime timestamp, string message, int traceNumber)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -73,8 +72,7 @@ namespace CdfCaptureService.Tests
 
             var rows = ServiceHost.ReadRows(host.LogFiles("*.!---FLUSH---!.csv").Single());
             Assert.Equal(new[] { "forwarded error", "csv only", "event record" }, rows.Where(r => r[2] == "ForwardModule").Select(r => r[13]));
-            var numbers = rows.Select(r => r[0]).SkipWhile(n => n == "0").ToList();
-            Assert.Equal(Enumerable.Range(1, numbers.Count).Select(n => n.ToString(CultureInfo.InvariantCulture)), numbers);
+            ServiceHost.AssertNumberedInOrder(rows);
             host.Exit();
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -212,6 +213,17 @@ namespace CdfCaptureService.Tests
                     field.Append(c);
                 }
             }
+        }
+
+        /// <summary>
+        /// Captured rows are numbered 1, 2, 3 in file order; rows written before the capture
+        /// started carry 0.
+        /// </summary>
+        public static void AssertNumberedInOrder(List<string[]> rows)
+        {
+            var numbers = rows.Select(r => r[0]).SkipWhile(n => n == "0").ToList();
+            Assert.NotEmpty(numbers);
+            Assert.Equal(Enumerable.Range(1, numbers.Count).Select(n => n.ToString(CultureInfo.InvariantCulture)), numbers);
         }
 
         public static void WaitUntil(Func<bool> condition, string what, int seconds = 60)

@@ -806,11 +806,14 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             using var performanceTracker = _traceModule.TraceEntryExit("CsvSession.ArchiverThread");
             try
             {
+                bool running;
                 do
                 {
                     // Every wake sweeps all ".archiving" files, not just the latest one, so missed
                     // signals and files left by earlier runs are handled too.
                     _ = _archiverEvent!.WaitOne();
+                    // Read after the wake, so a stop during a pass still gets one more (drain) pass.
+                    running = _archiverThread is { };
 
                     foreach (var archivingFile in Directory.EnumerateFiles(
                                  _csvProvider!.FolderPath,
@@ -856,7 +859,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         }
                     }
                 }
-                while (_archiverThread is { });
+                while (running);
 
                 foreach (var file in Directory.EnumerateFiles(
                              _csvProvider!.FolderPath,

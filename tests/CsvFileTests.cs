@@ -137,11 +137,17 @@ namespace CdfCaptureService.Tests
         }
 
         [Fact]
-        public void StopLeavesTheStopZipAndTheServiceRunning()
+        public void StopAfterARotateLeavesTheStopZipAndTheServiceRunning()
         {
             using var host = new ServiceHost(null, Json).Start();
             Assert.True(Module.WaitForCaptureToStart());
             Module.TraceInformation("record before stop");
+            Thread.Sleep(500);
+            host.Command("flush");
+            Thread.Sleep(1000);
+            host.Command("rotate");
+            Module.TraceInformation("record before stop");
+            Thread.Sleep(1000);
             host.Command("stop");
 
             var stop = host.LogFiles("*.!---STOP---!.zip").Single();

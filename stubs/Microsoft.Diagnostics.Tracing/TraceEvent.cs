@@ -3,7 +3,6 @@
 // 127.0.0.1. A session lists its port and enabled providers in a file of EtwBus.Folder; a
 // provider's event goes to every session that enabled its GUID at its level and keywords.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -164,8 +163,6 @@ namespace Microsoft.Diagnostics.Tracing
             }
             return traceEvent;
         }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0}/{1} {2}", ProviderName, EventName, FormattedMessage);
     }
 
     /// <summary>

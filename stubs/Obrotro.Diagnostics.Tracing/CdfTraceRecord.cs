@@ -2,7 +2,6 @@
 // its classes, filters and metadata, the record handler contract and the time-sorting handler.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Runtime.Serialization;
 using System.Text;
 
@@ -241,8 +240,6 @@ namespace Obrotro.Diagnostics.Tracing
             }
             return tc.ToString();
         }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0} {1:o} {2} {3} {4}", TraceNumber, Timestamp, ModuleName, Class, Message);
     }
 
     /// <summary>

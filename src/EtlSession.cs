@@ -27,6 +27,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
         private LoggerServiceClient _loggerServiceClient;
         private FileSystemWatcher _fileSystemWatcher;
         private bool _localOnly;
+        private string _fileBaseName;
         private Dictionary<string, TraceProviderInfo> _traceProviderInfosByName;
         private readonly object FsLock = new object();
         private volatile bool _disposing;
@@ -57,6 +58,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             var folderPath = Path.GetDirectoryName(etlFileName);
 
             var fileBaseName = Path.GetFileNameWithoutExtension(etlFileName);
+            _fileBaseName = fileBaseName;
             // Stop the CDF Capture session if it was already running, e.g. if the service was restarted with the session running.
             using (var session = Obrotro.Diagnostics.Tracing.CdfCapture.TryGetSession(SessionName))
             {
@@ -118,16 +120,17 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
         }
 
         /// <summary>
-        /// Assumes a 10-character stem before the dash. For "CdfCapture-12.etl" it reads
-        /// Substring(11, 17 - 4 - 11 = 2) = "12", giving 12. A name with no dash there, or with no
+        /// Reads the number after the last dash. For "CdfCapture-12.etl" it reads
+        /// Substring(11, 17 - 4 - 11 = 2) = "12", giving 12. A name with no dash, or with no
         /// number, gives 0.
         /// </summary>
         private static int EtlFileSequenceNumber(string etlFile)
         {
             etlFile = Path.GetFileName(etlFile);
-            if (etlFile[10] == '-')
+            var dash = etlFile.LastIndexOf('-');
+            if (dash >= 0)
             {
-                if (!int.TryParse(etlFile.Substring(11, etlFile.Length - 4 - 11), out var sequenceNumber))
+                if (!int.TryParse(etlFile.Substring(dash + 1, etlFile.Length - 4 - dash - 1), out var sequenceNumber))
                 {
                     return 0;
                 }
@@ -147,7 +150,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 }
                 // Files are sorted by sequence number, not by name, so "-10" comes after "-9" and
                 // the last entry is the file still being written.
-                var etlFileNames = Directory.GetFiles(fsWatcher.Path, _fileSystemWatcher.Filter);
+                var etlFileNames = Directory.GetFiles(fsWatcher.Path, fsWatcher.Filter);
                 etlFileNames = etlFileNames.OrderBy(f => EtlFileSequenceNumber(f)).ToArray();
                 // Zip all new .etl files except for the last one (this is being written to currently)
                 for (int index = 0, count = etlFileNames.Length - 1; index < count; index++)
@@ -178,17 +181,18 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         using (_traceModule.TraceEntryExit("EtlSession.OnNewEtlFile - EtlFileName='{0}'", etlFileName))
                         {
                             var etlFile = new FileInfo(etlFileName);
-                            var zipFileBaseName = "CdfCapture." + etlFile.LastWriteTime.ToString("yyyy-MM-dd.HH.mm.ss", CultureInfo.InvariantCulture);
+                            var zipFileBaseName = _fileBaseName + "." + etlFile.LastWriteTime.ToString("yyyy-MM-dd.HH.mm.ss", CultureInfo.InvariantCulture);
                             var zipFileName = Path.Combine(Path.GetDirectoryName(etlFileName), zipFileBaseName + ".zip");
                             // On a name clash the milliseconds are added. If that name also
                             // exists, Create mode throws, the error is logged and the .etl file is
                             // kept.
                             if (File.Exists(zipFileName))
                             {
-                                zipFileBaseName = "CdfCapture." + etlFile.LastWriteTime.ToString("yyyy-MM-dd.HH.mm.ss.fff", CultureInfo.InvariantCulture);
+                                zipFileBaseName = _fileBaseName + "." + etlFile.LastWriteTime.ToString("yyyy-MM-dd.HH.mm.ss.fff", CultureInfo.InvariantCulture);
                                 zipFileName = Path.Combine(Path.GetDirectoryName(etlFileName), zipFileBaseName + ".zip");
                             }
                             var etlEntryName = zipFileBaseName + ".etl";
+                            var zipped = false;
                             using (var zip = ZipFile.Open(zipFileName, ZipArchiveMode.Create))
                             {
                                 // 0x80070020 is a sharing violation. Each retry waits 1 second, up
@@ -198,6 +202,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                     try
                                     {
                                         zip.CreateEntryFromFile(etlFileName, etlEntryName, CompressionLevel.Optimal);
+                                        zipped = true;
                                         break;
                                     }
                                     catch (IOException iex) when (iex.HResult == unchecked((int)0x80070020))
@@ -206,6 +211,13 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                         Thread.Sleep(1000);
                                     }
                                 }
+                            }
+                            // Still locked after ten tries: the empty zip goes, and the .etl file is
+                            // kept for a later sweep.
+                            if (!zipped)
+                            {
+                                File.Delete(zipFileName);
+                                throw new IOException("The file '" + etlFileName + "' is still in use.");
                             }
                             // The .etl file is deleted only after the zip is disposed and written.
                             File.Delete(etlFileName);

@@ -25,28 +25,30 @@ namespace CdfCaptureService.Tests
             Assert.Empty(host.LogFiles("*.etl"));
         }
 
-        [Fact]
-        public void AuthorizedRecordingRollsZipsAndStopsOnceTheTokenIsGone()
+        [Theory]
+        [InlineData("CdfCapture")]
+        [InlineData("Etl")]
+        public void AuthorizedRecordingRollsZipsAndStopsOnceTheTokenIsGone(string stem)
         {
             var module = new TraceModule("EtlModule");
             var providers = Providers.Json(string.Empty, Providers.Provider("EtlModule"));
             using var registry = new RegistryScope();
             registry.Set(LoggerService, "Token", "token");
             registry.Set(LoggerService, "Providers", providers);
-            using var host = new ServiceHost(Etl).Start();
+            using var host = new ServiceHost(new Dictionary<string, string>(Etl) { ["EtlSession.BaseFilename"] = @"C:\Logs\CDF\" + stem }).Start();
             Assert.Equal(providers, File.ReadAllText(Path.Combine(host.InstallFolder, "TraceProviders.new.json")));
             Assert.True(module.WaitForCaptureToStart());
 
             WriteMegabyte(module);
-            ServiceHost.WaitUntil(() => host.LogFiles("CdfCapture-1.etl").Length == 0, "the first .etl file to be zipped and deleted");
-            Assert.NotEmpty(host.LogFiles("CdfCapture.????-??-??.??.??.??*.zip"));
-            var zipped = host.LogFiles("CdfCapture.????-??-??.??.??.??*.zip").Length;
+            ServiceHost.WaitUntil(() => host.LogFiles(stem + "-1.etl").Length == 0, "the first .etl file to be zipped and deleted");
+            Assert.NotEmpty(host.LogFiles(stem + ".????-??-??.??.??.??*.zip"));
+            var zipped = host.LogFiles(stem + ".????-??-??.??.??.??*.zip").Length;
             host.Command("flush");
 
             registry.Set(LoggerService, "Token", string.Empty);
             WriteMegabyte(module);
             host.WaitForExit();
-            Assert.True(host.LogFiles("CdfCapture.????-??-??.??.??.??*.zip").Length > zipped);
+            Assert.True(host.LogFiles(stem + ".????-??-??.??.??.??*.zip").Length > zipped);
         }
 
         private static void WriteMegabyte(TraceModule module)

@@ -344,7 +344,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             return flushFilePathname;
         }
 
-        private string FlushCloseAndReopenActionWithCompression()
+        private string? FlushCloseAndReopenActionWithCompression()
         {
             var filePathName = _csvProvider!.FilePathName;
             var flushFilePathname = Path.ChangeExtension(
@@ -353,9 +353,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
             var zipFilePathname = Path.ChangeExtension(flushFilePathname, ".zip");
             // The snapshot is zipped straight from the live file, and the entry keeps the flush
-            // name with the CSV extension.
-            CreateZipFile(filePathName, zipFilePathname, Path.GetFileName(flushFilePathname));
-            return zipFilePathname;
+            // name with the CSV extension. Without a zip there is nothing to wait for.
+            return CreateZipFile(filePathName, zipFilePathname, Path.GetFileName(flushFilePathname)) ? zipFilePathname : null;
         }
 
         public void Rotate()
@@ -417,13 +416,13 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
         /// <summary>
         /// This blocks until the file can be opened with no sharing, which means its writer has
-        /// released it. There is no upper bound, and any exception, including a missing file, only
-        /// leads to another try one second later.
+        /// released it. Any exception, including a missing file, only leads to another try one
+        /// second later, for up to 60 tries: a zip that failed is never written.
         /// </summary>
         private static void WaitForFileToBeUnlocked(string filePathName)
         {
             var i = 1;
-            while (true)
+            while (i <= 60)
             {
                 try
                 {
@@ -831,7 +830,11 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         {
                             var zipFilePathname = Path.ChangeExtension(archivingFile, ".zip");
                             var entryName = Path.GetFileNameWithoutExtension(archivingFile) + _csvProvider.FileExtension;
-                            CreateZipFile(archivingFile, zipFilePathname, entryName);
+                            // A file that could not be zipped is kept for the next pass.
+                            if (!CreateZipFile(archivingFile, zipFilePathname, entryName))
+                            {
+                                continue;
+                            }
                             if (_archiverThread is { })
                             {
                                 Thread.Sleep(1000);
@@ -873,7 +876,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         {
                             var zipFilePathname = Path.ChangeExtension(file, ".zip");
                             var entryName = Path.GetFileNameWithoutExtension(file) + _csvProvider.FileExtension;
-                            CreateZipFile(file, zipFilePathname, entryName);
+                            if (!CreateZipFile(file, zipFilePathname, entryName))
+                            {
+                                continue;
+                            }
 
                             try
                             {
@@ -914,7 +920,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             }
         }
 
-        private void CreateZipFile(string sourceFilePathName, string zipFilePathname, string entryName)
+        /// <summary>
+        /// False when the zip could not be written; a partial zip is then removed.
+        /// </summary>
+        private bool CreateZipFile(string sourceFilePathName, string zipFilePathname, string entryName)
         {
             try
             {
@@ -940,6 +949,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 }
                 // The upload thread is signaled only after a zip has been written completely.
                 SetAzureStorageUploadEvent();
+                return true;
             }
             catch (Exception ex)
             {
@@ -969,6 +979,15 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         // ignore
                     }
                 }
+                try
+                {
+                    File.Delete(zipFilePathname);
+                }
+                catch
+                {
+                    // ignore
+                }
+                return false;
             }
         }
 

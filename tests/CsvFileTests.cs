@@ -137,6 +137,24 @@ namespace CdfCaptureService.Tests
         }
 
         [Fact]
+        public void AZipThatCannotBeWrittenEndsTheFlushAndKeepsItsSource()
+        {
+            using var host = new ServiceHost(null, Json).Start();
+            Assert.True(Module.WaitForCaptureToStart());
+            var stem = Path.ChangeExtension(host.LogFiles("*.csv").Single(), null);
+            // A folder in the way of each zip makes its writing fail.
+            Directory.CreateDirectory(stem + ".!---FLUSH---!.zip");
+            Directory.CreateDirectory(stem + ".!---STOP---!.zip");
+            Module.TraceInformation("kept record");
+            Thread.Sleep(500);
+            host.Command("flush");
+            host.Command("stop");
+
+            Assert.Contains(ServiceHost.ReadRows(stem + ".!---STOP---!.archiving"), r => r[13] == "kept record");
+            host.Exit();
+        }
+
+        [Fact]
         public void StopAfterARotateLeavesTheStopZipAndTheServiceRunning()
         {
             using var host = new ServiceHost(null, Json).Start();

@@ -5,6 +5,9 @@ using System.Linq;
 using System.Threading;
 using Microsoft.Diagnostics.Tracing;
 using Obrotro.Diagnostics.Tracing;
+using Obrotro.Xaxd.CdfCapture.Service.CaptureSessions;
+using Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils;
+using Obrotro.Xaxd.CdfCapture.Service.Interfaces;
 using Xunit;
 
 namespace CdfCaptureService.Tests
@@ -142,6 +145,22 @@ namespace CdfCaptureService.Tests
             Assert.Equal(new[] { "error passes", "warning passes" }, rows.Where(r => r[2] == "FilteredModule").Select(r => r[13]));
             Assert.DoesNotContain(rows, r => r[2] == "NotCapturedModule");
             host.Exit();
+        }
+
+        [Fact]
+        public void ACaptureDisposedRightAfterItsStartEndsItsThread()
+        {
+            var module = new TraceModule("DisposedCaptureModule");
+            var dispose = new Thread(() => EtwCapture.Start(new IgnoringHandler(), module, new Dictionary<string, TraceProviderInfo>(), false).Dispose()) { IsBackground = true };
+            dispose.Start();
+            Assert.True(dispose.Join(10000), "Dispose did not return");
+        }
+
+        private sealed class IgnoringHandler : IEtwTraceEventHandler
+        {
+            public void OnHandleTraceEvent(TraceEvent traceEvent)
+            {
+            }
         }
 
         private static void WriteDockerEvent(DateTime timestamp, string message, int traceNumber)

@@ -106,6 +106,13 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
                 {
                     StopOnDispose = true,
                 };
+                // A Stop that came before the session was set found none to dispose, and has
+                // already cleared the thread: the session is disposed here instead of processed.
+                if (Interlocked.CompareExchange(ref _captureThread, null, null) == null)
+                {
+                    Interlocked.Exchange(ref _traceEventSession, null)?.Dispose();
+                    return;
+                }
 
                 // A missing, non-numeric or below-1 setting keeps the session's current buffer
                 // value.
@@ -356,22 +363,21 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
 
         /// <summary>
         /// The session is disposed before the join: disposing it (StopOnDispose) ends Process(),
-        /// which lets the thread exit. Reversing the order could make Join wait forever.
+        /// which lets the thread exit. Reversing the order could make Join wait forever. The
+        /// thread is cleared first, so a thread that has not yet set its session disposes it.
         /// </summary>
         private void Stop()
         {
             try
             {
+                var captureThread = Interlocked.Exchange(ref _captureThread, null);
                 if (_traceEventSession != null)
                 {
                     // Exchange makes a second Stop, or a race with another caller, see null and
                     // skip.
                     Interlocked.Exchange(ref _traceEventSession, null)?.Dispose();
                 }
-                if (_captureThread != null)
-                {
-                    Interlocked.Exchange(ref _captureThread, null)?.Join();
-                }
+                captureThread?.Join();
             }
             catch (Exception e)
             {

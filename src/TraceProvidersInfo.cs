@@ -145,7 +145,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             }
             if (cdfCaptureConfig.DockerEtwEnabled.GetValueOrDefault(false))
             {
-                // add the provider GUID for DockerEtw manually
+                // add the provider GUID for DockerEtw manually; a configured provider of that
+                // name replaces it
                 traceProviderInfosByName["DockerEtw"] = new TraceProviderInfo(DockerTraceEvent.ProviderGuid, unchecked((CdfClass)~0), 0xff);
             }
             if (captureProvidersByName.Count > 0)
@@ -159,7 +160,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         {
                             if (pSetting.Capture)
                             {
-                                traceProviderInfosByName.Add(pSetting.Name, new TraceProviderInfo(guid, pSetting.CaptureFilter.Class, pSetting.CaptureFilter.Level));
+                                traceProviderInfosByName[pSetting.Name] = new TraceProviderInfo(guid, pSetting.CaptureFilter.Class, pSetting.CaptureFilter.Level);
                             }
                         }
                         else
@@ -181,7 +182,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         }
                         if (pSetting.Capture)
                         {
-                            traceProviderInfosByName.Add(pSetting.Name, new TraceProviderInfo(guid, pSetting.CaptureFilter.Class, pSetting.CaptureFilter.Level));
+                            traceProviderInfosByName[pSetting.Name] = new TraceProviderInfo(guid, pSetting.CaptureFilter.Class, pSetting.CaptureFilter.Level);
                         }
                     }
                     // Splunk filters are kept only for captured providers and only when
@@ -267,23 +268,25 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     // Save the capture config with guid and filters from the regisry
                     cdfCaptureConfig.NeedRegGuids = false;
                     // Sorted by name so the rewritten file has a stable order.
-                    cdfCaptureConfig.Providers = cdfCaptureConfig.Providers.OrderBy(prov => prov.Name).EnumerableToVector();
+                    cdfCaptureConfig.Providers = cdfCaptureConfig.Providers?.OrderBy(prov => prov.Name).EnumerableToVector();
                     using (var memoryStream = new MemoryStream())
                     {
                         traceProvidersJsonSerializer.WriteObject(memoryStream, cdfCaptureConfig);
                         memoryStream.Position = 0;
                         string jsonText;
-                        // Reads the serializer output back as ASCII before formatting. Non-ASCII
-                        // characters in names would not survive this step.
-                        using (var streamReader = new StreamReader(memoryStream, System.Text.Encoding.ASCII, false))
+                        // Reads the serializer output back as UTF-8, the serializer's encoding,
+                        // before formatting.
+                        using (var streamReader = new StreamReader(memoryStream, System.Text.Encoding.UTF8, false))
                         {
                             jsonText = JsonTextFormatter.Format(streamReader.ReadToEnd(), 2);
                         }
                         var traceProvidersBackupJsonPath = Path.ChangeExtension(traceProvidersJsonFileInfo.FullName, ".bak.json");
                         // Keeps the previous contents in TraceProviders.bak.json before
-                        // overwriting. If the source file does not exist, Copy throws and nothing
-                        // is saved; the error is only logged.
-                        File.Copy(traceProvidersJsonFileInfo.FullName, traceProvidersBackupJsonPath, true);
+                        // overwriting. Without a previous file there is nothing to keep.
+                        if (traceProvidersJsonFileInfo.Exists)
+                        {
+                            File.Copy(traceProvidersJsonFileInfo.FullName, traceProvidersBackupJsonPath, true);
+                        }
                         // The encoding writes no BOM and throws on invalid characters.
                         using (var streamWriter = new StreamWriter(traceProvidersJsonFileInfo.FullName, false, new System.Text.UTF8Encoding(false, true), 4096))
                         {

@@ -108,9 +108,10 @@ namespace CdfCaptureService.Tests
         [Fact]
         public void WithoutSortingDockerRecordsKeepTheirArrivalOrder()
         {
+            // A configured provider named DockerEtw stands in for the built-in one.
             using var host = new ServiceHost(
                 new Dictionary<string, string>(Plain) { ["CsvSession.SortingHeapSize"] = "1" },
-                Providers.Json("\"DockerEtwEnabled\": true")).Start();
+                Providers.Json("\"DockerEtwEnabled\": true", Providers.Provider("DockerEtw", guid: DockerGuid.ToString()))).Start();
             ServiceHost.WaitUntil(() => EtwBus.IsEnabled(DockerGuid, TraceEventLevel.Always, 0), "the Docker provider to be enabled");
 
             var start = DateTime.Now;

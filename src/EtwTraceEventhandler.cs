@@ -1062,6 +1062,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     }
                     catch { }
                 }
+
+                // Provisioning state polling ends with the handler, even before an unmuted state.
+                Interlocked.Exchange(ref _provisioningState, null)?.Dispose();
+                Interlocked.Exchange(ref _provisioningKey, null)?.Dispose();
             }
 
             public bool IsSplunkInitialized => _splunkSender != null;

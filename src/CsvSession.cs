@@ -303,7 +303,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             if (archivingFilePathName is { })
             {
                 // The method waits until the produced copy or zip can be opened exclusively before
-                // returning, so callers get a finished file.
+                // returning, so callers get a finished file; a zip that failed is not waited for.
                 WaitForFileToBeUnlocked(
                     _compressionLevel == CompressionLevel.NoCompression
                         ? Path.ChangeExtension(archivingFilePathName, _csvProvider!.FileExtension)

@@ -268,7 +268,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     // Save the capture config with guid and filters from the regisry
                     cdfCaptureConfig.NeedRegGuids = false;
                     // Sorted by name so the rewritten file has a stable order.
-                    cdfCaptureConfig.Providers = cdfCaptureConfig.Providers?.OrderBy(prov => prov.Name).EnumerableToVector();
+                    cdfCaptureConfig.Providers = cdfCaptureConfig.Providers?.OrderBy(prov => prov.Name).ToArray();
                     using (var memoryStream = new MemoryStream())
                     {
                         traceProvidersJsonSerializer.WriteObject(memoryStream, cdfCaptureConfig);

@@ -1,9 +1,7 @@
 // Stand-in for the vendor's networking library (Obrotro.Networking.WebSocket.Core): the WinHttp
-// proxy lookup, the JSON text formatter and EnumerableToVector, the members CdfCaptureService
-// calls. The proxy is the framework's system proxy; the formatter re-indents JSON text.
+// proxy lookup and the JSON text formatter, the members CdfCaptureService calls. The proxy is
+// the framework's system proxy; the formatter re-indents JSON text.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Text;
 
@@ -101,10 +99,5 @@ namespace Obrotro.Networking.WebSocket.Core
         {
             builder.Append(Environment.NewLine).Append(' ', Math.Max(level, 0) * indent);
         }
-    }
-
-    public static class EnumerableExtensions
-    {
-        public static T[] EnumerableToVector<T>(this IEnumerable<T> items) => items.ToArray();
     }
 }

@@ -24,16 +24,16 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
     internal sealed class EtwTraceEventhandler : IEtwTraceEventHandler, IDisposable
         {
             [SuppressMessage("Microsoft.Naming", "CA1705:LongAcronymsShouldBePascalCased", MessageId = "Csv", Justification = "Devs choice")]
-            public EtwTraceEventhandler(ICdfCaptureService cdfCaptureService, TraceModule traceModule, CsvProvider cvsProvider, CdfCaptureConfig cdfCaptureConfig, Dictionary<string, CdfFilter> splunkFiltersByName, Dictionary<string, CdfFilter> splunkEventFiltersByName, bool grafanaLokiForwarding)
+            public EtwTraceEventhandler(ICdfCaptureService cdfCaptureService, TraceModule traceModule, CsvProvider csvProvider, CdfCaptureConfig cdfCaptureConfig, Dictionary<string, CdfFilter> splunkFiltersByName, Dictionary<string, CdfFilter> splunkEventFiltersByName, bool grafanaLokiForwarding)
             {
-                _traceModule = traceModule ?? throw new ArgumentNullException("traceModule");
+                _traceModule = traceModule ?? throw new ArgumentNullException(nameof(traceModule));
 
-                TimeSpan provisioningWriteInterval;
+                TimeSpan provisioningStatePollInterval;
                 // The poll interval defaults to one minute when the setting is missing or does not
                 // parse as a TimeSpan.
-                if (!TimeSpan.TryParse(ConfigurationManager.AppSettings["CsvSession.ProvisioningStatePollInterval"], out provisioningWriteInterval))
+                if (!TimeSpan.TryParse(ConfigurationManager.AppSettings["CsvSession.ProvisioningStatePollInterval"], out provisioningStatePollInterval))
                 {
-                    provisioningWriteInterval = TimeSpan.FromMinutes(1);
+                    provisioningStatePollInterval = TimeSpan.FromMinutes(1);
                 }
 
                 if (!bool.TryParse(ConfigurationManager.AppSettings["CsvSession.Splunk.SuppressEtwAotMessage"], out _suppressEtwAotMessage))
@@ -63,9 +63,9 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     }
 
                     _provisioningState = new LazyWithRetryAndAsyncRefresh<string>(
-                        () => ObtainProvisioningState(),
-                        provisioningWriteInterval,
-                        (exception, lastValue, fallbackCount) => {
+                        ObtainProvisioningState,
+                        provisioningStatePollInterval,
+                        (exception, lastValue, failureCount) => {
                             // On a failed refresh the cached registry key is released so the next
                             // attempt reopens it. Returning null means no ProvisioningState tag is
                             // added until a read succeeds.
@@ -97,24 +97,24 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     {
                         _traceModule.TraceInformation(new TC(), "EtwTraceEventhandler.Ctor - DockerEtwEnabled = true, CsvSession.SortingHeapSize = {0}", sortingHeapSize);
 
-                        _csvProvider = new CdfTraceRecordSortingHandler(cvsProvider, sortingHeapSize);
+                        _csvProvider = new CdfTraceRecordSortingHandler(csvProvider, sortingHeapSize);
                         _sortingHeapEnabled = true;
                     }
                     else
                     {
                         _traceModule.TraceInformation(new TC(), "EtwTraceEventhandler.Ctor - DockerEtwEnabled = true, SortingHeap DISABLED because CsvSession.SortingHeapSize is less than 1 ({0})", sortingHeapSize);
 
-                        _csvProvider = cvsProvider;
+                        _csvProvider = csvProvider;
                     }
                 }
                 else
                 {
                     _traceModule.TraceInformation(new TC(), "EtwTraceEventhandler.Ctor - DockerEtwEnabled = false");
-                    _csvProvider = cvsProvider;
+                    _csvProvider = csvProvider;
                 }
 
                 // The agent logger defaults to on when the capture config leaves it unset.
-                var useCcAgentLogger = cdfCaptureConfig.UseCcAgentLogger ?? true;
+                var useCcAgentLogger = cdfCaptureConfig.UseCcAgentLogger ?? CsvSession.DefaultUseCcAgentLogger;
 
                 try
                 {
@@ -283,7 +283,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                     // Sources are tried in a fixed order: the encrypted registry blob, then the
                     // plain SplunkConfig registry key, then app config. Each later source is used
                     // only if no Splunk sender exists yet.
-                    if (this._splunkSender == null) // Not initialize from encrypted registry
+                    if (_splunkSender == null) // Not initialize from encrypted registry
                     {
                         using (var splunkConfigKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrotro\CdfCaptureService\SplunkConfig", RegistryKeyPermissionCheck.ReadSubTree))
                         {
@@ -353,7 +353,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
                     // This is the last fallback. If app config also lacks a token or host,
                     // _splunkSender stays null and forwarding stays off.
-                    if (this._splunkSender == null) // Not initialize from encrypted registry or registry
+                    if (_splunkSender == null) // Not initialize from encrypted registry or registry
                     {
                         var index = ConfigurationManager.AppSettings["SplunkSender.Default.Index"];
                         var token = ConfigurationManager.AppSettings["SplunkSender.Default.Token"];
@@ -413,7 +413,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
                     // All sender tuning below, including the Loki settings and the proxy setup,
                     // runs only when a Splunk sender exists.
-                    if (this._splunkSender != null)
+                    if (_splunkSender != null)
                     {
                         int splunkMessageSize;
                         // Each limit is applied only if its setting parses as an integer.
@@ -601,7 +601,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 traceModule.TraceInformation(new TC(), "EtwTraceEventhandler.ConfigWebProxy - CsvSession.UseDefaultWebProxy={0}", useDefaultWebProxy);
 
                 // Obtain the network proxy settings configured for the system so they can be applied to our TLS client connections
-                var systemWebProxy = Obrotro.Networking.WebSocket.Core.WinHttp.GetWebProxy();
+                var systemWebProxy = WinHttp.GetWebProxy();
                 // The WinHttp proxy is installed first so that TestWebProxy can probe it. It may
                 // be replaced below.
                 WebRequest.DefaultWebProxy = systemWebProxy;
@@ -728,14 +728,14 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                 var cdfTraceRecordCopy = new CdfTraceRecord(cdfTraceRecord);
                                 IDictionary<string, string> metadata = ((IHaveMetadataDictionary)cdfTraceRecordCopy.Metadata).GetDictionary();
 
-                                if (isEvent == true)
+                                if (isEvent)
                                 {
                                     // "NoCDF", compared without regard to case, keeps the event
                                     // out of the dump while it is still forwarded.
                                     if (!"NoCDF".Equals(eventName, StringComparison.OrdinalIgnoreCase))
                                     {
                                         // Submit to handlers for CDF Dumps                                        
-                                        if (_sortingHeapEnabled == false)
+                                        if (!_sortingHeapEnabled)
                                         {
                                             cdfTraceRecordCopy.TraceNumber = _traceNumber++;
                                         }
@@ -748,7 +748,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                 }
                                 else
                                 {
-                                    if (_sortingHeapEnabled == false)
+                                    if (!_sortingHeapEnabled)
                                     {
                                         cdfTraceRecordCopy.TraceNumber = _traceNumber++;
                                     }
@@ -822,7 +822,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         }
 
                         var cdfTraceRecord = new CdfTraceRecord(
-                            _sortingHeapEnabled == false ? _traceNumber++ : 0L,
+                            !_sortingHeapEnabled ? _traceNumber++ : 0L,
                             traceEvent.TimeStamp,
                             0,  // ctx
                             traceEvent.ProcessID,

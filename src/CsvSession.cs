@@ -31,7 +31,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
         public const bool DefaultUseCcAgentLogger = true;
         private bool _decorateFilenamesWithErrorCount;
-        private bool _uploadtostorageaccount;
+        private bool _uploadToStorageAccount;
         private readonly object _lock = new();
         private EtwCapture? _etwCapture;
         private long _splunkConfigRevision;
@@ -114,14 +114,14 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
             if (!bool.TryParse(
                     ConfigurationManager.AppSettings["CsvSession.UploadToStorageAccount"],
-                    out _uploadtostorageaccount))
+                    out _uploadToStorageAccount))
             {
-                _uploadtostorageaccount = false;
+                _uploadToStorageAccount = false;
             }
 
             _traceModule.TraceInformation(
                 "CsvSession.OnStart - UploadToStorageAccount = {0}",
-                _uploadtostorageaccount);
+                _uploadToStorageAccount);
 
             // The caller's action runs before the archive handlers are attached, so any archive
             // raised during the action is not seen by this session.
@@ -157,7 +157,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
             if (_cdfCaptureService.SiteId == SiteIds.None)
             {
-                if (_uploadtostorageaccount)
+                if (_uploadToStorageAccount)
                 {
                     StartAzureStorageUploadThread();
                 }
@@ -262,13 +262,13 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             DeleteFlushFile();
 
             string? archivingFilePathName = null;
-            var rh = _etwCapture.TraceEventHandler!;
+            var traceEventHandler = _etwCapture.TraceEventHandler!;
             try
             {
                 // Event delivery is routed through a lock wrapper while the files are swapped. The
                 // lock taken on the next line is the same object the wrapper locks per event, so
                 // no event can be written while the provider closes and reopens its file.
-                _etwCapture.TraceEventHandler = new RecordHandlerWithLock(rh);
+                _etwCapture.TraceEventHandler = new RecordHandlerWithLock(traceEventHandler);
                 lock (_etwCapture.TraceEventHandler)
                 {
                     // close and re-open the current files
@@ -297,7 +297,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             {
                 // The original handler is always put back, even when the close-and-reopen throws,
                 // so the lock wrapper never stays in the event path.
-                _etwCapture.TraceEventHandler = rh;
+                _etwCapture.TraceEventHandler = traceEventHandler;
             }
 
             if (archivingFilePathName is { })
@@ -367,10 +367,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             DeleteFlushFile();
 
             string? archivingFilePathName = null;
-            var rh = _etwCapture.TraceEventHandler!;
+            var traceEventHandler = _etwCapture.TraceEventHandler!;
             try
             {
-                _etwCapture.TraceEventHandler = new RecordHandlerWithLock(rh);
+                _etwCapture.TraceEventHandler = new RecordHandlerWithLock(traceEventHandler);
                 lock (_etwCapture.TraceEventHandler)
                 {
                     // A count of one or less is treated as nothing worth rotating, and the current
@@ -402,7 +402,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             }
             finally
             {
-                _etwCapture.TraceEventHandler = rh;
+                _etwCapture.TraceEventHandler = traceEventHandler;
             }
 
             if (archivingFilePathName is { })
@@ -499,7 +499,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
         /// without change. Otherwise the capture and handler are torn down and rebuilt. Each step
         /// is wrapped separately so that one failure does not skip the later steps.
         /// </summary>
-        public void ApplyConfig( bool force)
+        public void ApplyConfig(bool force)
         {
             long splunkConfigRevisionFromRegistry = 0;
             if (_cdfCaptureService.SiteId == SiteIds.None)
@@ -1060,8 +1060,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
         {
             using var performanceTracker = _traceModule.TraceEntryExit("CsvSession.AzureStorageUploadThread");
 
-            var filePathName = _csvProvider!.FolderPath;
-            var filePathNameWithoutExtension = _csvProvider.BaseFileNameWithoutExtension;
+            var folderPath = _csvProvider!.FolderPath;
+            var baseFileNameWithoutExtension = _csvProvider.BaseFileNameWithoutExtension;
             string? controlPlaneIdValue = null;
             string? tenantIdValue = null;
             AzureSasCredential? credential = null;
@@ -1165,8 +1165,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         serviceCommandAtStart = _cdfCaptureService.ServiceCommand;
 
                         foreach (var file in Directory.EnumerateFiles(
-                                     filePathName,
-                                     filePathNameWithoutExtension + ".????-??-??.??.??.*.zip",
+                                     folderPath,
+                                     baseFileNameWithoutExtension + ".????-??-??.??.??.*.zip",
                                      SearchOption.TopDirectoryOnly))
                         {
                             // After stop is requested, scanning stops unless a rotate has just
@@ -1207,8 +1207,8 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                             File.Delete(zipFileUploaded);
                                         }
 
-                                        var file_parts = file.Split('\\');
-                                        var file_name = file_parts[file_parts.Length - 1];
+                                        var fileParts = file.Split('\\');
+                                        var fileName = fileParts[fileParts.Length - 1];
 
                                         var startTimeVmDescriptor = File.GetCreationTime(@"C:\Logs\EnvironmentDescriptor.log");
                                         // The fields are not zero-padded, and only the year uses
@@ -1219,7 +1219,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                         // are used, for example "ab-cd-ef" becomes "ab-cd". A name
                                         // with no dash is used whole.
                                         string deliveryGroupName = string.Join("-", Environment.MachineName.Split('-').Take(2));
-                                        var filePathInContainer = deliveryGroupName + "\\" + Environment.MachineName + "\\" + startTimestamp + "\\" + file_name;
+                                        var filePathInContainer = deliveryGroupName + "\\" + Environment.MachineName + "\\" + startTimestamp + "\\" + fileName;
                                         var logsDomain = "logs.blob.core.windows.net/";
 
                                         if (_etwTraceEventHandler != null &&
@@ -1243,7 +1243,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                                                 // Without a control-plane id, the configured
                                                 // container URI is used with only the file name, so
                                                 // there are no folder segments.
-                                                blobUri = new Uri(ConfigurationManager.AppSettings["CsvSession.StorageContainerUri"] + "/" + file_name);
+                                                blobUri = new Uri(ConfigurationManager.AppSettings["CsvSession.StorageContainerUri"] + "/" + fileName);
                                             }
 
                                             var blobClient = new BlobClient(blobUri, credential, null);
@@ -1419,11 +1419,11 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 // The 9 is the length of ".(Errors=" and the 1 is the closing ")". For
                 // "log.(Errors=12).csv": 19 - 3 - 9 - 1 - 4 = 2, and Substring(12, 2) gives "12".
                 // If the name has no digits, or they do not parse, the count stays 0.
-                var errorCountStringLenth = filePathName.Length - index - 9 - 1 - _csvProvider.FileExtension.Length;
+                var errorCountStringLength = filePathName.Length - index - 9 - 1 - _csvProvider.FileExtension.Length;
 
-                if (errorCountStringLenth > 0)
+                if (errorCountStringLength > 0)
                 {
-                    _ = int.TryParse(filePathName.Substring(index + 9, errorCountStringLenth), out _errorCount);
+                    _ = int.TryParse(filePathName.Substring(index + 9, errorCountStringLength), out _errorCount);
                 }
             }
         }
@@ -1630,11 +1630,6 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
             try
             {
-                if (_csvProvider is null)
-                {
-                    return;
-                }
-
                 try
                 {
                     try
@@ -1643,7 +1638,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         // longer writes to a closed file.
                         Tracing.Log.Csv.TraceProvider = null;
 
-                        _csvProvider!.Dispose();
+                        _csvProvider.Dispose();
 
                         if (rotate)
                         {

@@ -26,7 +26,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
         private Timer _dataStoreTimer;
         private DataStoreClient _dataStoreClient;
         private readonly object _dataStoreClientLock = new object();
-        private string _customerName;
+        private string _customerId;
         private string _controlPlaneId;
         private string _tenantId;
         private long _splunkConfigRevision;
@@ -98,7 +98,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 {
                     return;
                 }
-                ReadCdfConfigFromDataStore(dataStoreClient, _customerName);
+                ReadCdfConfigFromDataStore(dataStoreClient, _customerId);
             }
             catch (Exception e)
             {
@@ -121,19 +121,19 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 if (xdcdfcaptureserviceConfigs == null || xdcdfcaptureserviceConfigs.Children.Count <= 0) return;
                 
                 string splunkConfigValue = null;
-                DataStoreClient.hkmv tmpSplunkConfig = xdcdfcaptureserviceConfigs.Children.FirstOrDefault(item => item.Self.Equals("splunk", StringComparison.OrdinalIgnoreCase));
-                if (tmpSplunkConfig != null)
+                DataStoreClient.hkmv splunkConfig = xdcdfcaptureserviceConfigs.Children.FirstOrDefault(item => item.Self.Equals("splunk", StringComparison.OrdinalIgnoreCase));
+                if (splunkConfig != null)
                 {
-                    splunkConfigValue = tmpSplunkConfig.Values.ToString();
+                    splunkConfigValue = splunkConfig.Values.ToString();
                     // A newer Splunk revision resets the other three revisions. On this same poll
                     // the DDC and Azure settings are rewritten, and the ACT settings too if opted
                     // in, so they are stored alongside the new Splunk value.
-                    if (_splunkConfigRevision < tmpSplunkConfig.Revision)
+                    if (_splunkConfigRevision < splunkConfig.Revision)
                     {
                         _ddcCdfConfigRevision = 0;
                         _azureConfigRevision = 0;
                         _actConfigRevision = 0;
-                        _splunkConfigRevision = tmpSplunkConfig.Revision;
+                        _splunkConfigRevision = splunkConfig.Revision;
                     }
                 }
                 
@@ -186,7 +186,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         string azureConfigValueJson = azureConfig.Values.ToString();
                         CacheControlPlaneIdAndTenantId();
                         var cdfDpapi = new DpapiDataProtector("CdfCaptureService", _controlPlaneId, _tenantId);
-                        var protectedData = cdfDpapi.Protect(Encoding.UTF8.GetBytes(azureConfig.Values.ToString()));
+                        var protectedData = cdfDpapi.Protect(Encoding.UTF8.GetBytes(azureConfigValueJson));
                         Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\XaXdCloudProxy", "AzureConfig", protectedData, RegistryValueKind.Binary);
                         Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\XaXdCloudProxy", "AzureConfigRevision", azureConfig.Revision, RegistryValueKind.QWord);
                         _azureConfigRevision = azureConfig.Revision;
@@ -259,7 +259,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                         dataStoreClient = new DataStoreClient();
                         Interlocked.Exchange(ref _dataStoreClient, dataStoreClient);
                     }
-                    _customerName = dataStoreClient.GetCustomerId();
+                    _customerId = dataStoreClient.GetCustomerId();
                 }
             }
             return dataStoreClient;

@@ -29,7 +29,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
         private bool _localOnly;
         private string _fileBaseName;
         private Dictionary<string, TraceProviderInfo> _traceProviderInfosByName;
-        private readonly object FsLock = new object();
+        private readonly object _fsLock = new object();
         private volatile bool _disposing;
 
         void ICaptureSession.CountErrors(ICdfTraceRecord cdfTraceRecord)
@@ -141,7 +141,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
         private void OnNewEtlFile(string newEtlFileName)
         {
-            lock (FsLock)
+            lock (_fsLock)
             {
                 var fsWatcher = _fileSystemWatcher;
                 if (fsWatcher == null)
@@ -151,7 +151,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
                 // Files are sorted by sequence number, not by name, so "-10" comes after "-9" and
                 // the last entry is the file still being written.
                 var etlFileNames = Directory.GetFiles(fsWatcher.Path, fsWatcher.Filter);
-                etlFileNames = etlFileNames.OrderBy(f => EtlFileSequenceNumber(f)).ToArray();
+                etlFileNames = etlFileNames.OrderBy(EtlFileSequenceNumber).ToArray();
                 // Zip all new .etl files except for the last one (this is being written to currently)
                 for (int index = 0, count = etlFileNames.Length - 1; index < count; index++)
                 {
@@ -353,11 +353,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
 
         private void DisposeCdfCapture()
         {
-            var dataReader = _cdfCapture;
-            if (dataReader != null)
-            {
-                Interlocked.Exchange(ref _cdfCapture, null)?.Dispose();
-            }
+            Interlocked.Exchange(ref _cdfCapture, null)?.Dispose();
         }
 
         private void DisposeFileSystemWatcher()

@@ -13,7 +13,7 @@ using Xunit;
 namespace CdfCaptureService.Tests
 {
     /// <summary>
-    /// Job 1-3: trace events of CDF modules, other ETW providers and Docker reach the CSV file.
+    /// Trace events of CDF modules, other ETW providers and Docker reach the CSV file.
     /// </summary>
     public class CaptureTests
     {

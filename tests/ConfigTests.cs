@@ -8,7 +8,7 @@ using Xunit;
 namespace CdfCaptureService.Tests
 {
     /// <summary>
-    /// Job 11-13: provider configuration, ApplyConfig and the cloud config polling.
+    /// Provider configuration, ApplyConfig and the cloud config polling.
     /// </summary>
     public class ConfigTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace CdfCaptureService.Tests
 {
     /// <summary>
-    /// Job 4-7: flush, rotate, roll-over archiving and stop give the files CsvSession names.
+    /// Flush, rotate, roll-over archiving and stop give the files CsvSession names.
     /// </summary>
     public class CsvFileTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace CdfCaptureService.Tests
 {
     /// <summary>
-    /// Job 14: authorized recording into rolling .etl files, zipped and handed to the logger service.
+    /// Authorized recording into rolling .etl files, zipped and handed to the logger service.
     /// </summary>
     public class EtlTests
     {

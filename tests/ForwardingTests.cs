@@ -12,7 +12,7 @@ using Xunit;
 namespace CdfCaptureService.Tests
 {
     /// <summary>
-    /// Job 9, 10, 15, 16: matching records reach Splunk and Grafana Loki.
+    /// Matching records reach Splunk and Grafana Loki.
     /// </summary>
     public class ForwardingTests
     {

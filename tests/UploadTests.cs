@@ -70,7 +70,7 @@ namespace CdfCaptureService.Tests
     }
 
     /// <summary>
-    /// Job 8: finished zips go to Azure Blob Storage and are marked .U.zip.
+    /// Finished zips go to Azure Blob Storage and are marked .U.zip.
     /// </summary>
     public class UploadTests : IClassFixture<Azurite>
     {

@@ -47,13 +47,13 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
         /// Returns once the thread has started, not once the session is live. Session or parser
         /// failures happen on the thread and are only logged.
         /// </summary>
-        public static EtwCapture Start(IEtwTraceEventHandler traceRecordHandler, TraceModule traceModule, Dictionary<string, TraceProviderInfo> traceProviderInfosByName, bool dockerEtwEnabled)
+        public static EtwCapture Start(IEtwTraceEventHandler traceEventHandler, TraceModule traceModule, Dictionary<string, TraceProviderInfo> traceProviderInfosByName, bool dockerEtwEnabled)
         {
-            if (traceRecordHandler == null)
+            if (traceEventHandler == null)
             {
-                throw new ArgumentNullException(nameof(traceRecordHandler));
+                throw new ArgumentNullException(nameof(traceEventHandler));
             }
-            var etwCapture = new EtwCapture(traceRecordHandler, traceModule, traceProviderInfosByName, dockerEtwEnabled);
+            var etwCapture = new EtwCapture(traceEventHandler, traceModule, traceProviderInfosByName, dockerEtwEnabled);
             try
             {
                 etwCapture.InternalStart();
@@ -73,10 +73,10 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions.Utils
             }
         }
 
-        private EtwCapture(IEtwTraceEventHandler traceRecordHandler, TraceModule traceModule, Dictionary<string, TraceProviderInfo> traceProviderInfosByName, bool dockerEtwEnabled)
+        private EtwCapture(IEtwTraceEventHandler traceEventHandler, TraceModule traceModule, Dictionary<string, TraceProviderInfo> traceProviderInfosByName, bool dockerEtwEnabled)
         {
             _dockerEtwEnabled = dockerEtwEnabled;
-            _traceEventHandler = traceRecordHandler;
+            _traceEventHandler = traceEventHandler;
             _traceProviderInfosByName = traceProviderInfosByName;
             _traceModule = traceModule ?? throw new ArgumentNullException(nameof(traceModule));
         }

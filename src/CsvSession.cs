@@ -336,7 +336,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             var filePathName = _csvProvider!.FilePathName;
             var flushFilePathname = Path.ChangeExtension(
                 _errorCount == 0 ? filePathName : GetFilePathNameWithErrorCount(),
-                "." + "!---FLUSH---!" + _csvProvider.FileExtension);
+                ".!---FLUSH---!" + _csvProvider.FileExtension);
 
             // The live file is copied, not moved, so capture continues in the same file. Any
             // existing snapshot is overwritten.
@@ -349,7 +349,7 @@ namespace Obrotro.Xaxd.CdfCapture.Service.CaptureSessions
             var filePathName = _csvProvider!.FilePathName;
             var flushFilePathname = Path.ChangeExtension(
                 _errorCount == 0 ? filePathName : GetFilePathNameWithErrorCount(),
-                "." + "!---FLUSH---!" + _csvProvider.FileExtension);
+                ".!---FLUSH---!" + _csvProvider.FileExtension);
 
             var zipFilePathname = Path.ChangeExtension(flushFilePathname, ".zip");
             // The snapshot is zipped straight from the live file, and the entry keeps the flush
